@@ -118,13 +118,14 @@ namespace torneTec.PlatformManagement.Loaders
             pinternalLoader = loader;
             disposed = false;
             this.boardIndex = boardIndex;
-            msgWrapper = null;
+            msgWrapper = new MessageWrapper();
             loaderName = "DS1006 Loader";
             MessageDelegate messageDelegate = new MessageDelegate(MessageCallback);
             this.messageDelegate = messageDelegate;
             // A normal handle: it keeps the delegate from being collected, but it does not pin it.
             GCHandle gCHandle = GCHandle.Alloc(messageDelegate);
             gchCallbackDelegate = gCHandle;
+            Module1.SetMessageCallback(loader, Marshal.GetFunctionPointerForDelegate(messageDelegate));
         }
 
         /// <summary>
@@ -142,6 +143,24 @@ namespace torneTec.PlatformManagement.Loaders
                 }
                 disposed = true;
             }
+        }
+
+        /// <summary>
+        /// Frees the native loader with the same 24 bytes that the constructor allocated. The
+        /// pointer is cleared, so a second call does nothing.
+        /// </summary>
+        private void _Dispose()
+        {
+            if (pinternalLoader != null)
+            {
+                Module1.delete((void*)pinternalLoader, 24ul);
+                pinternalLoader = null;
+            }
+        }
+
+        ~DS1006Loader()
+        {
+            Dispose(false);
         }
 
         /// <summary>
