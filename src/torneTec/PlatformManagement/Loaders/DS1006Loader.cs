@@ -112,7 +112,7 @@ namespace torneTec.PlatformManagement.Loaders
             {
                 if (!constructed)
                 {
-                    Module1.delete((void*)memory, 24ul);
+                    Module1.delete(memory, 24ul);
                 }
             }
             pinternalLoader = loader;
@@ -120,11 +120,9 @@ namespace torneTec.PlatformManagement.Loaders
             this.boardIndex = boardIndex;
             msgWrapper = new MessageWrapper();
             loaderName = "DS1006 Loader";
-            MessageDelegate messageDelegate = new MessageDelegate(MessageCallback);
-            this.messageDelegate = messageDelegate;
+            messageDelegate = new MessageDelegate(MessageCallback);
             // A normal handle: it keeps the delegate from being collected, but it does not pin it.
-            GCHandle gCHandle = GCHandle.Alloc(messageDelegate);
-            gchCallbackDelegate = gCHandle;
+            gchCallbackDelegate = GCHandle.Alloc(messageDelegate);
             Module1.SetMessageCallback(loader, Marshal.GetFunctionPointerForDelegate(messageDelegate));
         }
 
@@ -153,7 +151,7 @@ namespace torneTec.PlatformManagement.Loaders
         {
             if (pinternalLoader != null)
             {
-                Module1.delete((void*)pinternalLoader, 24ul);
+                Module1.delete(pinternalLoader, 24ul);
                 pinternalLoader = null;
             }
         }
