@@ -48,7 +48,7 @@ namespace torneTec.PlatformManagement.Loaders
 
         /// <summary>
         /// Called from the native loader with a native char string. Every message is submitted with
-        /// the fixed source name, and format 7 goes through SubmitSpecial1 instead of
+        /// the loader's name as its source, and format 7 goes through SubmitSpecial1 instead of
         /// SubmitAndForget.
         /// </summary>
         private unsafe void MessageCallback(sbyte* message, int type, int format)
@@ -57,15 +57,13 @@ namespace torneTec.PlatformManagement.Loaders
             ComParameterList comParams = new ComParameterList();
             comParams.AddParameter(new string(message));
 
-            string src = "DS1006 Loader";
-
             if (format == 7)
             {
                 msgWrapper.SubmitSpecial1(202,
-                    type, 7,
+                    type, format,
                     comParams,
                     5,
-                    0, src);
+                    0, loaderName);
             }
             else
             {
@@ -73,7 +71,7 @@ namespace torneTec.PlatformManagement.Loaders
                     type, format,
                     comParams,
                     5,
-                    0, src);
+                    0, loaderName);
             }
         }
 
