@@ -38,8 +38,7 @@ namespace torneTec.PlatformManagement.Loaders
         private MessageDelegate messageDelegate;
         private EventHandler<PNGLoaderEventArgs> progressed;
 
-        [return: MarshalAs(UnmanagedType.U1)]
-        private unsafe bool IsMatchingBoardIndex(IClibPlatformInfo info)
+        private bool IsMatchingBoardIndex(IClibPlatformInfo info)
         {
             return info.BoardIndex == boardIndex;
         }
@@ -164,7 +163,7 @@ namespace torneTec.PlatformManagement.Loaders
         /// has an effect only if code here catches them.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
